@@ -52,7 +52,10 @@ internal sealed class StateStore {
         }
     }
     internal static string Sha256(string path) {
-        using (var sha = SHA256.Create()) using (var input = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
+        using (var input = File.OpenRead(path)) return Sha256(input);
+    }
+    internal static string Sha256(Stream input) {
+        using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
     }
 }
 }

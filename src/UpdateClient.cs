@@ -29,11 +29,11 @@ internal sealed class UpdateClient {
     internal static bool AllowedDownload(Uri uri) {
         return uri.Scheme == "https" && uri.Port == 443 && uri.UserInfo.Length == 0 && Array.IndexOf(new[] { "api.github.com", "github.com", "release-assets.githubusercontent.com", "objects.githubusercontent.com" }, uri.DnsSafeHost) >= 0;
     }
-    private static void Fetch(string url, Stream target, long limit) {
+    internal static void Fetch(string url, Stream target, long limit, Func<Uri, bool> allowed) {
         Uri location = new Uri(url);
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         for (int redirect = 0; redirect < 6; redirect++) {
-            if (!AllowedDownload(location)) throw new InvalidDataException("Unexpected download host.");
+            if (!allowed(location)) throw new InvalidDataException("Unexpected download host.");
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(location);
             request.AllowAutoRedirect = false; request.UserAgent = "openOfficetab/" + Services.Version; request.Accept = "application/vnd.github+json"; request.Timeout = 15000; request.ReadWriteTimeout = 30000;
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
