@@ -16,74 +16,66 @@
 
 typedef uint16_t WCHAR;
 
-static void release(char **list, size_t count) { while (count > 0) free(list[--count]); free(list); }
+/* A process handle holds the distinct files that the process maps, its executable first, read once when it is opened. */
+typedef struct { size_t count; char **files; } Process;
 
-/* The distinct files that process pid maps, its executable first; NULL with errno set when they can't be read. */
-static char **modules(intptr_t pid, size_t *count) {
+/* Opens process pid; NULL with errno set when its files can't be read. */
+void *OpenProcess(uint32_t rights, int inherit, int pid) {
     char path[64], line[PATH_MAX + 128], exe[PATH_MAX];
-    snprintf(path, sizeof path, "/proc/%ld/exe", (long)pid);
+    if (pid <= 0) { errno = EINVAL; return NULL; }
+    snprintf(path, sizeof path, "/proc/%d/exe", pid);
     ssize_t length = readlink(path, exe, sizeof exe - 1);
     if (length < 0) return NULL;
     exe[length] = 0;
-    snprintf(path, sizeof path, "/proc/%ld/maps", (long)pid);
+    snprintf(path, sizeof path, "/proc/%d/maps", pid);
     FILE *maps = fopen(path, "r");
     if (!maps) return NULL;
-    char **list = malloc(sizeof *list);
-    size_t found = 1;
-    list[0] = strdup(exe);
+    Process *process = malloc(sizeof *process);
+    process->files = malloc(sizeof *process->files);
+    process->files[0] = strdup(exe);
+    process->count = 1;
     while (fgets(line, sizeof line, maps)) {
         char *file = strchr(line, '/');
         if (!file) continue;
         file[strcspn(file, "\n")] = 0;
         size_t index = 0;
-        while (index < found && strcmp(list[index], file) != 0) index++;
-        if (index < found) continue;
-        list = realloc(list, (found + 1) * sizeof *list);
-        list[found++] = strdup(file);
+        while (index < process->count && strcmp(process->files[index], file) != 0) index++;
+        if (index < process->count) continue;
+        process->files = realloc(process->files, (process->count + 1) * sizeof *process->files);
+        process->files[process->count++] = strdup(file);
     }
     fclose(maps);
-    *count = found;
-    return list;
-}
-
-/* The handle of a process is its pid. */
-void *OpenProcess(uint32_t rights, int inherit, int pid) {
-    char path[64];
-    if (pid <= 0) { errno = EINVAL; return NULL; }
-    snprintf(path, sizeof path, "/proc/%d/maps", pid);
-    return access(path, R_OK) == 0 ? (void *)(intptr_t)pid : NULL;
+    return process;
 }
 
 /* A module's handle is its 1-based index in the list. */
-int K32EnumProcessModulesEx(void *process, void **handles, uint32_t bytes, uint32_t *needed, uint32_t filter) {
-    size_t count;
-    char **list = modules((intptr_t)process, &count);
-    if (!list) return 0;
-    for (size_t index = 0; index < count && (index + 1) * sizeof(void *) <= bytes; index++) handles[index] = (void *)(index + 1);
-    *needed = (uint32_t)(count * sizeof(void *));
-    release(list, count);
+int K32EnumProcessModulesEx(Process *process, void **handles, uint32_t bytes, uint32_t *needed, uint32_t filter) {
+    for (size_t index = 0; index < process->count && (index + 1) * sizeof(void *) <= bytes; index++) handles[index] = (void *)(index + 1);
+    *needed = (uint32_t)(process->count * sizeof(void *));
     return 1;
 }
 
 /* Copies the path as UTF-16, truncated to capacity - 1 characters; returns the characters copied. */
-uint32_t K32GetModuleFileNameEx(void *process, void *module, WCHAR *name, int capacity) {
-    size_t count, index = (size_t)module;
-    char **list = modules((intptr_t)process, &count);
-    if (!list) return 0;
-    if (index == 0 || index > count || capacity <= 0) { release(list, count); errno = EINVAL; return 0; }
+uint32_t K32GetModuleFileNameEx(Process *process, void *module, WCHAR *name, int capacity) {
+    size_t index = (size_t)module;
+    if (index == 0 || index > process->count || capacity <= 0) { errno = EINVAL; return 0; }
     iconv_t convert = iconv_open("UTF-16LE", "UTF-8");
-    char *in = list[index - 1], *out = (char *)name;
+    char *in = process->files[index - 1], *out = (char *)name;
     size_t left = strlen(in), room = (size_t)(capacity - 1) * sizeof(WCHAR);
     int failed = iconv(convert, &in, &left, &out, &room) == (size_t)-1 && errno != E2BIG;
     iconv_close(convert);
-    release(list, count);
     if (failed) return 0;
     uint32_t length = (uint32_t)((out - (char *)name) / sizeof(WCHAR));
     name[length] = 0;
     return length;
 }
 
-int CloseHandle(void *handle) { return 1; }
+int CloseHandle(Process *process) {
+    while (process->count > 0) free(process->files[--process->count]);
+    free(process->files);
+    free(process);
+    return 1;
+}
 
 /* A UTF-16 string as UTF-8, to be freed; NULL with errno set when it does not convert. */
 static char *narrow(const WCHAR *text) {
