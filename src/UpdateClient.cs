@@ -52,11 +52,10 @@ internal sealed class UpdateClient {
         var release = serializer.Deserialize<Dictionary<string, object>>(json);
         if (release == null || !release.ContainsKey("tag_name") || !release.ContainsKey("draft") || !release.ContainsKey("prerelease") || !release.ContainsKey("assets")) throw new InvalidDataException("Incomplete release metadata.");
         if ((bool)release["draft"] || ((bool)release["prerelease"] && !acceptsPrerelease)) return null;
-        string tag = (string)release["tag_name"], assetName;
+        string tag = (string)release["tag_name"];
         ReleaseVersion identity = ReleaseVersion.Parse(tag.StartsWith("v", StringComparison.Ordinal)? tag.Substring(1): tag);
         if (identity.Prerelease != (bool)release["prerelease"]) throw new InvalidDataException("Inconsistent prerelease identity.");
-        Version core = identity.Core;
-        assetName = "openOfficetab-" + identity.Text + "-setup-x64.exe";
+        string assetName = "openOfficetab-" + identity.Text + "-setup-x64.exe";
         string expectedUrl = "https://github.com/calvarix/openOfficetab/releases/download/" + tag + "/" + assetName;
         foreach (object item in (System.Collections.IEnumerable)release["assets"]) {
             var asset = (Dictionary<string, object>)item;
@@ -65,9 +64,9 @@ internal sealed class UpdateClient {
             if (url != expectedUrl) throw new InvalidDataException("Unexpected installer URL.");
             long size = Convert.ToInt64(asset["size"]);
             if (size <= 0 || size > 83886080) throw new InvalidDataException("Unexpected installer size.");
-            string digest = asset.ContainsKey("digest")==false || asset["digest"] == null ? null : asset["digest"] as string;
+            string digest = asset.ContainsKey("digest") ? asset["digest"] as string : null;
             if (digest != null && !Regex.IsMatch(digest, "^sha256:[0-9a-fA-F]{64}$")) throw new InvalidDataException("Invalid installer digest.");
-            return new ReleaseInfo { Version = core, Identity = identity, Tag = tag, Name = assetName, Url = url, Size = size, Hash = digest == null ? null : digest.Substring(7).ToLowerInvariant() };
+            return new ReleaseInfo { Version = identity.Core, Identity = identity, Tag = tag, Name = assetName, Url = url, Size = size, Hash = digest == null ? null : digest.Substring(7).ToLowerInvariant() };
         }
         throw new InvalidDataException("No compatible Windows installer.");
     }
@@ -79,7 +78,7 @@ internal sealed class UpdateClient {
             return owned ?? UpdateRoutes.LegacyCurrent();
         }
         string cache = Path.Combine(services.Store.Root, "updates", "latest.json"); string json = null;
-        if (!force && File.Exists(cache) && DateTime.UtcNow - File.GetLastWriteTimeUtc(cache) < TimeSpan.FromHours(6)) json = File.ReadAllText(cache, System.Text.Encoding.UTF8);
+        if (!force && File.Exists(cache) && DateTime.UtcNow - File.GetLastWriteTimeUtc(cache) < TimeSpan.FromHours(6)) json = File.ReadAllText(cache, Encoding.UTF8);
         if (json == null) { json = FetchText("https://api.github.com/repos/calvarix/openOfficetab/releases/latest", 2097152); ReleaseInfo release = Parse(json, false); Directory.CreateDirectory(Path.GetDirectoryName(cache)); File.WriteAllText(cache, json, new UTF8Encoding(false)); return release; }
         return Parse(json, false);
     }
@@ -115,7 +114,7 @@ internal sealed class UpdateClient {
         } finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
     internal void Launch(ReleaseInfo release, string file, bool silent) {
-        if (services.Preview || OpenOfficeTab.Desktop.Services.OfficeRunning()) throw new InvalidOperationException("Exit Office first.");
+        if (services.Preview || Services.OfficeRunning()) throw new InvalidOperationException("Exit Office first.");
         if (!IsNewer(release)) return;
         string expected = Path.Combine(services.Store.Root, "updates", release.Label + "-" + release.Hash.Substring(0, 12), "setup.exe");
         if (!string.Equals(Path.GetFullPath(file), expected, StringComparison.OrdinalIgnoreCase) || StateStore.Sha256(file) != release.Hash) throw new InvalidDataException("Installer identity changed.");
