@@ -83,8 +83,8 @@ internal sealed class UpdateClient {
         return Parse(json, false);
     }
     internal ReleaseVersion CurrentIdentity() {
-        ReleaseVersion installedIdentity = ReleaseVersion.Parse("0.2.3");
-        string recorded = (string)Registry.GetValue(@"HKEY_CURRENT_USER\Software\openOfficetab", "DesktopVersion", "0.2.3");
+        ReleaseVersion installedIdentity = ReleaseVersion.Parse(Services.Version);
+        string recorded = (string)Registry.GetValue(@"HKEY_CURRENT_USER\Software\openOfficetab", "DesktopVersion", Services.Version);
         try { ReleaseVersion identity = ReleaseVersion.Parse(recorded); if (identity.CompareTo(installedIdentity) > 0) installedIdentity = identity; } catch (InvalidDataException) { }
         return installedIdentity;
     }
