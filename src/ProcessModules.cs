@@ -6,10 +6,10 @@ using System.Text;
 namespace OpenOfficeTab.Desktop {
 // Enumerates the module file paths of one process.
 internal static class ProcessModules {
-    [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "OpenProcess")] private static extern IntPtr OpenProcess(uint access, [MarshalAs(UnmanagedType.Bool)] bool inherit, int pid);
-    [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "K32EnumProcessModulesEx")] private static extern bool K32EnumProcessModulesEx(IntPtr process, [Out] IntPtr[] modules, uint bytes, out uint needed, uint filter);
-    [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "K32GetModuleFileNameEx", CharSet = CharSet.Unicode)] private static extern uint K32GetModuleFileNameEx(IntPtr process, IntPtr module, StringBuilder name, int capacity);
-    [DllImport("kernel32.dll", EntryPoint = "CloseHandle")] private static extern bool CloseHandle(IntPtr handle);
+    [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr OpenProcess(uint access, [MarshalAs(UnmanagedType.Bool)] bool inherit, int pid);
+    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool K32EnumProcessModulesEx(IntPtr process, [Out] IntPtr[] modules, uint bytes, out uint needed, uint filter);
+    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)] private static extern uint K32GetModuleFileNameEx(IntPtr process, IntPtr module, StringBuilder name, int capacity);
+    [DllImport("kernel32.dll")] private static extern bool CloseHandle(IntPtr handle);
     internal static string[] Paths(int pid) {
         IntPtr process = OpenProcess(0x0400 | 0x10, false, pid);
         if (process == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error());
