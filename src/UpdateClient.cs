@@ -3,12 +3,10 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using System.Diagnostics;
-using System.Threading;
 
 namespace OpenOfficeTab.Desktop {
 // Verified update discovery, download and installation.
