@@ -54,7 +54,7 @@ internal sealed class UpdateClient {
         ReleaseVersion identity = ReleaseVersion.Parse(tag.StartsWith("v", StringComparison.Ordinal)? tag.Substring(1): tag);
         if (identity.Prerelease != (bool)release["prerelease"]) throw new InvalidDataException("Inconsistent prerelease identity.");
         string assetName = "openOfficetab-" + identity.Text + "-setup-x64.exe";
-        string expectedUrl = "https://github.com/calvarix/openOfficetab/releases/download/" + tag + "/" + assetName;
+        string expectedUrl = UpdateRoutes.GitHubDownload + tag + "/" + assetName;
         foreach (object item in (System.Collections.IEnumerable)release["assets"]) {
             var asset = (Dictionary<string, object>)item;
             if ((string)asset["name"] != assetName) continue;
@@ -93,7 +93,7 @@ internal sealed class UpdateClient {
     internal string Download(ReleaseInfo release) {
         if (services.Preview) throw new InvalidOperationException("Preview cannot download updates.");
         if (release.Hash == null) {
-            string digests = FetchText("https://github.com/calvarix/openOfficetab/releases/download/" + release.Tag + "/SHA256SUMS.txt", 65536);
+            string digests = FetchText(UpdateRoutes.GitHubDownload + release.Tag + "/SHA256SUMS.txt", 65536);
             foreach (string line in digests.Split('\n')) {
                 Match matched = Regex.Match(line.TrimEnd('\r'), "^([0-9a-fA-F]{64})  " + Regex.Escape(release.Name) + "$");
                 if (matched.Success) release.Hash = matched.Groups[1].Value.ToLowerInvariant();

@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 namespace OpenOfficeTab.Desktop {
 // Update routes: the owned sources of update-sources.json, in the order of their last probe, before GitHub.
 internal sealed class UpdateRoutes {
-    private const string GitHubDownload = "https://github.com/calvarix/openOfficetab/releases/download/";
+    internal const string GitHubDownload = "https://github.com/calvarix/openOfficetab/releases/download/";
     private readonly OwnedUpdateSource[] sources;
     private readonly string health;
     internal UpdateRoutes(string root) {
